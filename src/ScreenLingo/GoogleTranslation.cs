@@ -21,11 +21,11 @@ public sealed class GoogleTranslation : ITranslationService, IDisposable{
                 // Whitespace is trimmed before sending and put back around the result, so line
                 // breaks between pieces survive the round trip.
                 var request=part.Trim();var leading=part[..(part.Length-part.TrimStart().Length)];var trailing=part[part.TrimEnd().Length..];
-                var url="https://translate.googleapis.com/translate_a/single?client=dict-chrome-ex&dt=t&sl="+Uri.EscapeDataString(source)+"&tl="+Uri.EscapeDataString(target)+"&q="+Uri.EscapeDataString(request);
+                var url=(Environment.GetEnvironmentVariable("SCREENLINGO_TRANSLATE_URL")??"https://translate.googleapis.com/translate_a/single")+"?client=dict-chrome-ex&dt=t&sl="+Uri.EscapeDataString(source)+"&tl="+Uri.EscapeDataString(target)+"&q="+Uri.EscapeDataString(request);
                 using var response=await http.GetAsync(url,deadline.Token).ConfigureAwait(false);
-                if(response.StatusCode==System.Net.HttpStatusCode.Forbidden||response.StatusCode==System.Net.HttpStatusCode.TooManyRequests)throw new UserError("무료 번역 서비스가 요청을 제한했습니다. 잠시 후 ‘다시 시도’를 눌러 주세요.");
+                if(response.StatusCode==System.Net.HttpStatusCode.Forbidden||response.StatusCode==(System.Net.HttpStatusCode)429)throw new UserError("무료 번역 서비스가 요청을 제한했습니다. 잠시 후 ‘다시 시도’를 눌러 주세요.");
                 if(!response.IsSuccessStatusCode)throw new UserError($"번역 서비스 오류 ({(int)response.StatusCode}). 잠시 후 다시 시도해 주세요.");
-                var json=await response.Content.ReadAsStringAsync(deadline.Token).ConfigureAwait(false);
+                var json=await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 var result=Parse(json);output.Append(leading).Append(result.Text).Append(trailing);
                 // Only the first detected language is kept; later pieces cannot change it.
                 if(detected=="auto")detected=result.DetectedLanguage;

@@ -9,10 +9,12 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
     [DllImport("user32.dll")] static extern bool UnregisterHotKey(nint hwnd, int id);
     int id = 0x1005; uint mods, key; bool registered;
     public event Action? Pressed;
+    public const uint Alt = WinInput.MOD_ALT, Control = WinInput.MOD_CONTROL;
     /// <summary>
-    /// Parent -3 is HWND_MESSAGE, making this a message-only window that receives WM_HOTKEY.
+    /// A hidden top-level window, never shown, still receives WM_HOTKEY; Mono cannot create the
+    /// message-only kind (parent HWND_MESSAGE).
     /// </summary>
-    public HotkeyWindow() => CreateHandle(new CreateParams { Caption = "ScreenLingo.Hotkey", Parent = new nint(-3) });
+    public HotkeyWindow() => CreateHandle(new CreateParams { Caption = "ScreenLingo.Hotkey" });
     public bool Register(uint modifiers, uint virtualKey)
     {
         if (registered && mods == modifiers && key == virtualKey) return true;

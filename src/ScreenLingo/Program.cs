@@ -13,9 +13,8 @@ static class Program
         // it starts. It caps recognition at two threads so a live poll does not take over every
         // core.
         Environment.SetEnvironmentVariable("OMP_THREAD_LIMIT", "2");
-        // DPI mode, visual styles and text rendering must be set before the first window is
-        // created, so they come ahead of the test paths and the tray setup.
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        // Visual styles and text rendering must be set before the first window is created, so they
+        // come ahead of the test paths and the tray setup. The per-monitor DPI mode is in App.config.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         if (args.Contains("--self-test", StringComparer.Ordinal))

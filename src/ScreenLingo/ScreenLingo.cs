@@ -59,4 +59,10 @@ interface IClipboardReader{uint Sequence{get;}bool OwnedByApp{get;}string? ReadT
 public interface IOcrService{Task<OcrResult> RecognizeAsync(Bitmap image,string source,CancellationToken token);}
 public interface ITranslationService{Task<Translation> TranslateAsync(string text,string source,string target,CancellationToken token);}
 public enum InputMode{Area=0,Clipboard=1,Live=2}
+/// <summary>An error whose message is written for the user and shown as it is.</summary>
+public sealed class UserError(string message) : Exception(message){}
+public sealed record Translation(string Text,string DetectedLanguage);
+public sealed record OcrResult(string Text,float Confidence);
+/// <summary>Win32 values; the modifier bits Alt=1, Ctrl=2, Shift=4 are also what settings store.</summary>
+static class WinInput{public const uint MOD_ALT=1,MOD_CONTROL=2,MOD_SHIFT=4,MOD_NOREPEAT=0x4000;public const int WM_HOTKEY=0x0312,WM_CLIPBOARDUPDATE=0x031D;}
 }

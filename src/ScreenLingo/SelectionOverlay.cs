@@ -30,7 +30,8 @@ sealed class SelectionOverlay : Form
         Bounds = desktop;
         TopMost = true;
         ShowInTaskbar = false;
-        DoubleBuffered = true;
+        // Mono's double buffer never reaches the screen for this form, so it is kept for Windows only.
+        DoubleBuffered = Type.GetType("Mono.Runtime") is null;
         KeyPreview = true;
         Cursor = Cursors.Cross;
         AccessibleName = "번역할 영역 선택";
@@ -81,14 +82,14 @@ sealed class SelectionOverlay : Form
     {
         // Clamping keeps the drag end inside the form, so the selection cannot reach past the
         // snapshot edges.
-        current = new Point(Math.Clamp(e.X, 0, Width), Math.Clamp(e.Y, 0, Height));
+        current = new Point(Math.Max(0, Math.Min(e.X, Width)), Math.Max(0, Math.Min(e.Y, Height)));
         Invalidate();
     }
 
     protected override void OnMouseUp(MouseEventArgs e)
     {
         if (!dragging || e.Button != MouseButtons.Left) return;
-        current = new Point(Math.Clamp(e.X, 0, Width), Math.Clamp(e.Y, 0, Height));
+        current = new Point(Math.Max(0, Math.Min(e.X, Width)), Math.Max(0, Math.Min(e.Y, Height)));
         dragging = false;
         Capture = false;
         // The intersection trims a selection that still touches the far edge, because the clamp

@@ -24,7 +24,7 @@ sealed class SettingsStore(string? directory = null)
             // A missing SchemaVersion or one below 2 marks the file as legacy, which gates the
             // hotkey migration below.
             bool legacy = !document.RootElement.TryGetProperty("SchemaVersion", out var version) || version.GetInt32() < 2;
-            var cleanState = s with { SchemaVersion = 2 }; cleanState.Mode = Enum.IsDefined(s.Mode) ? s.Mode : InputMode.Capture;
+            var cleanState = s with { SchemaVersion = 2 }; cleanState.Mode = Enum.IsDefined(typeof(InputMode), s.Mode) ? s.Mode : InputMode.Area;
             cleanState.Source = Language.Sources.Any(x => x.Code == s.Source) ? s.Source : "auto";
             cleanState.Target = Language.Targets.Any(x => x.Code == s.Target) ? s.Target : "ko";
             // Modifiers must be 1 to 7 and include Ctrl or Alt; for example Shift alone (4) falls
@@ -44,12 +44,12 @@ sealed class SettingsStore(string? directory = null)
         // replacing good settings.
         var temporaryPath = FilePath + ".tmp";
         File.WriteAllText(temporaryPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temporaryPath, FilePath, true);
+        if (File.Exists(FilePath)) File.Replace(temporaryPath, FilePath, null); else File.Move(temporaryPath, FilePath);
     }
     public static void SetStartup(bool enabled)
     {
         using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-        if (enabled) key.SetValue("MelbeVan", $"\"{Environment.ProcessPath}\" --background");
+        if (enabled) key.SetValue("MelbeVan", $"\"{System.Windows.Forms.Application.ExecutablePath}\" --background");
         else key.DeleteValue("MelbeVan", false);
         // Always removes the legacy Run entry so the old name never launches a second copy.
         key.DeleteValue("ScreenLingo", false);
