@@ -1,4 +1,5 @@
-/* Stand-in for the user32 functions MelbeVan imports, for Mono on Linux, which has no user32.
+/* Stand-in for the user32 functions MelbeVan imports, for Mono on Linux, which has no user32,
+ * and for the two kernel32 calls that go with the clipboard (mapped here in App.config).
  * The build compiles it into libuser32.so beside the exe, which Mono loads for "user32.dll".
  * Hotkeys are key grabs on the X root window, clipboard changes come from XFixes, and both reach
  * the window's WndProc as the ClientMessage that Mono's X11 driver reads as a posted message. */
@@ -8,7 +9,10 @@
 #include <X11/extensions/XRes.h>
 #include <poll.h>
 #include <pthread.h>
+#include <iconv.h>
 #include <stdint.h>
+#include <stdlib.h>
+#include <unistd.h>
 
 #define WM_HOTKEY 0x0312
 #define WM_CLIPBOARDUPDATE 0x031D
@@ -16,7 +20,9 @@
 typedef struct { uintptr_t hwnd; int id; KeyCode code; unsigned mask; } hotkey;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static Display *dpy;
-static Atom clipboard_atom, post_atom;
+static Atom clipboard_atom, post_atom, utf8_atom, property_atom;
+static Window requestor;
+static char *clipboard_text;
 static int fixes_event, grab_failed;
 static unsigned sequence;
 static hotkey keys[32];
@@ -68,6 +74,9 @@ static int init(void) {
     if (!(dpy = XOpenDisplay(NULL))) return 0;
     clipboard_atom = XInternAtom(dpy, "CLIPBOARD", False);
     post_atom = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
+    utf8_atom = XInternAtom(dpy, "UTF8_STRING", False);
+    property_atom = XInternAtom(dpy, "MELBEVAN_CLIPBOARD", False);
+    requestor = XCreateSimpleWindow(dpy, DefaultRootWindow(dpy), 0, 0, 1, 1, 0, 0, 0);
     int error_base;
     if (XFixesQueryExtension(dpy, &fixes_event, &error_base))
         XFixesSelectSelectionInput(dpy, DefaultRootWindow(dpy), clipboard_atom, XFixesSetSelectionOwnerNotifyMask);
@@ -179,3 +188,48 @@ unsigned GetWindowThreadProcessId(void *hwnd, unsigned *process_id) {
     pthread_mutex_unlock(&lock);
     return thread;
 }
+
+int OpenClipboard(void *hwnd) {
+    pthread_mutex_lock(&lock);
+    int ok = init();
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+int CloseClipboard(void) { return 1; }
+
+/* Only CF_UNICODETEXT (13): the owner's UTF-8 text, converted to UTF-16 and kept until the next call. */
+void *GetClipboardData(unsigned format) {
+    void *result = NULL;
+    pthread_mutex_lock(&lock);
+    if (format == 13 && init() && XGetSelectionOwner(dpy, clipboard_atom) != None) {
+        XConvertSelection(dpy, clipboard_atom, utf8_atom, property_atom, requestor, CurrentTime);
+        XFlush(dpy);
+        XEvent ev;
+        int answered = 0;
+        for (int waited = 0; waited < 1000 && !answered; waited += 10)
+            if (!(answered = XCheckTypedWindowEvent(dpy, requestor, SelectionNotify, &ev))) usleep(10000);
+        Atom type;
+        int bits;
+        unsigned long count, after;
+        unsigned char *data = NULL;
+        if (answered && ev.xselection.property != None
+            && XGetWindowProperty(dpy, requestor, property_atom, 0, 1 << 24, True, AnyPropertyType, &type, &bits, &count, &after, &data) == Success && data) {
+            free(clipboard_text);
+            size_t in_left = count, out_left = count * 2 + 4;
+            char *in = (char *)data, *out = clipboard_text = calloc(1, out_left);
+            iconv_t utf16 = iconv_open("UTF-16LE", "UTF-8");
+            iconv(utf16, &in, &in_left, &out, &out_left);
+            iconv_close(utf16);
+            XFree(data);
+            result = clipboard_text;
+        }
+    }
+    pthread_mutex_unlock(&lock);
+    return result;
+}
+
+/* The clipboard's data is plain memory here, so locking it only hands out its address. */
+void *GlobalLock(void *memory) { return memory; }
+
+int GlobalUnlock(void *memory) { return 1; }

@@ -22,8 +22,31 @@ sealed class WindowsClipboard : IClipboardReader
         }
     }
 
-    /// <summary>The clipboard's text or null; a clipboard that another program holds throws ExternalException.</summary>
-    public string? ReadText() => Clipboard.ContainsText() ? Clipboard.GetText() : null;
+    [DllImport("user32.dll", SetLastError = true)] static extern bool OpenClipboard(nint owner);
+    [DllImport("user32.dll")] static extern bool CloseClipboard();
+    [DllImport("user32.dll")] static extern nint GetClipboardData(uint format);
+    [DllImport("kernel32.dll")] static extern nint GlobalLock(nint memory);
+    [DllImport("kernel32.dll")] static extern bool GlobalUnlock(nint memory);
+    const uint CF_UNICODETEXT = 13;
+
+    /// <summary>
+    /// The clipboard's text or null; a clipboard that another program holds open throws
+    /// ExternalException. The app's own copy is read through WinForms, which holds it already; on
+    /// X, asking the owner would wait on this very thread.
+    /// </summary>
+    public string? ReadText()
+    {
+        if (OwnedByApp) return Clipboard.ContainsText() ? Clipboard.GetText() : null;
+        if (!OpenClipboard(0)) throw new ExternalException("클립보드를 다른 프로그램이 사용 중입니다.", Marshal.GetLastWin32Error());
+        try
+        {
+            var data = GetClipboardData(CF_UNICODETEXT);
+            if (data == 0) return null;
+            try { return Marshal.PtrToStringUni(GlobalLock(data)); }
+            finally { GlobalUnlock(data); }
+        }
+        finally { CloseClipboard(); }
+    }
 }
 
 /// <summary>
@@ -83,6 +106,6 @@ sealed class ClipboardMonitor : NativeWindow, IDisposable
     public void Dispose()
     {
         SetEnabled(false);
-        if (Handle != IntPtr.Zero) DestroyHandle();
+        if (Handle != IntPtr.Zero) HotkeyWindow.Release(this);
     }
 }

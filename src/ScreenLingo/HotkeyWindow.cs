@@ -33,5 +33,8 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
     }
     public static bool ValidKey(Keys k) => k == Keys.Oemtilde || k is >= Keys.A and <= Keys.Z or >= Keys.D0 and <= Keys.D9 or >= Keys.F1 and <= Keys.F12;
     public static string Format(uint m, uint k) => (((m & WinInput.MOD_CONTROL) > 0 ? "Ctrl+" : "") + ((m & WinInput.MOD_ALT) > 0 ? "Alt+" : "") + ((m & WinInput.MOD_SHIFT) > 0 ? "Shift+" : "") + (k == (uint)Keys.Oemtilde ? "`" : ((Keys)k).ToString()));
-    public void Dispose() { if (registered) UnregisterHotKey(Handle, id); DestroyHandle(); }
+    public void Dispose() { if (registered) UnregisterHotKey(Handle, id); Release(this); }
+    // Mono's X11 driver destroys only a control's window and throws for a bare NativeWindow, so
+    // there the never-shown window is only let go.
+    internal static void Release(NativeWindow window) { if (Type.GetType("Mono.Runtime") is null) window.DestroyHandle(); else window.ReleaseHandle(); }
 }

@@ -8,7 +8,7 @@ namespace ScreenLingo;
 /// Recognition on this computer through Tesseract's C API. One engine is kept and loaded again only
 /// when the language data changes, since loading takes longer than reading a small region.
 /// </summary>
-sealed class LocalOcr : IOcrService
+sealed class LocalOcr : IOcrService, IDisposable
 {
     const string Tesseract = "tesseract";
     [DllImport(Tesseract)] static extern IntPtr TessBaseAPICreate();
@@ -72,6 +72,11 @@ sealed class LocalOcr : IOcrService
         if (TessBaseAPIInit3(api, Directory.Exists(local) ? local : null, language) != 0)
             throw new UserError("글자 인식 데이터(" + language + ")를 불러오지 못했습니다. 언어 데이터가 설치되어 있는지 확인해 주세요.");
         loaded = language;
+    }
+
+    public void Dispose()
+    {
+        lock (gate) { if (api != IntPtr.Zero) TessBaseAPIDelete(api); api = IntPtr.Zero; loaded = null; }
     }
 
     static (byte[] Pixels, int Width, int Height) Gray(Bitmap image, int scale)

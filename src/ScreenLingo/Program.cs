@@ -562,6 +562,7 @@ sealed class TrayApplication : ApplicationContext
         result.Close();
         result.Dispose();
         (translator as IDisposable)?.Dispose();
+        (ocr as IDisposable)?.Dispose();
         base.ExitThreadCore();
     }
 }

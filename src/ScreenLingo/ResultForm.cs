@@ -27,7 +27,7 @@ sealed class ResultForm : Form
     public ResultForm(AppSettings settings, Action<string> copy)
     {
         this.copy = copy;
-        Ui.Style(this, "MelbeVan", new(560, 720));
+        Ui.Style(this, "MelbeVan", new(640, 720));
         MinimumSize = new Size(460, 560);
         mode.Items.AddRange(new object[] { "사각형 선택", "클립보드 자동 번역", "실시간 영역 번역" });
         source = Ui.Languages(Language.Sources, settings.Source);
@@ -70,7 +70,7 @@ sealed class ResultForm : Form
         Reset(settings.Mode, false);
     }
 
-    static CheckBox Toggle(string text) => new() { Text = text, Appearance = Appearance.Button, AutoSize = true, MinimumSize = new Size(70, 30), TextAlign = ContentAlignment.MiddleCenter, FlatStyle = FlatStyle.Flat };
+    static CheckBox Toggle(string text) => new() { Text = text, Appearance = Appearance.Button, AutoSize = true, MinimumSize = new Size(70, 30), TextAlign = ContentAlignment.MiddleCenter, FlatStyle = FlatStyle.Flat, FlatAppearance = { CheckedBackColor = Color.FromArgb(219, 234, 254) } };
 
     static TextBox Box(bool readOnly) => new() { Multiline = true, ReadOnly = readOnly, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = Color.White, Font = Ui.Font(11, false) };
 
