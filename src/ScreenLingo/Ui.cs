@@ -64,7 +64,7 @@ sealed class AboutForm : Form
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
         var table = Ui.Stack(Ui.Fixed(36), new RowStyle(SizeType.Percent, 100), Ui.Fixed(36));
         table.Padding = new Padding(16);
-        table.Controls.Add(Ui.Label("MelbeVan " + Application.ProductVersion, 13, true), 0, 0);
+        table.Controls.Add(Ui.Label("MelbeVan " + typeof(AboutForm).Assembly.GetName().Version.ToString(3), 13, true), 0, 0);
         var text = Ui.Label("화면 글자 인식(OCR)은 이 컴퓨터에서만 실행됩니다.\n번역할 텍스트는 Google 번역 서비스로 전송됩니다.", 10, false);
         text.AutoSize = false; text.TextAlign = ContentAlignment.TopLeft;
         table.Controls.Add(text, 0, 1);
