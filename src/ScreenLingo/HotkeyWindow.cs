@@ -9,7 +9,6 @@ sealed class HotkeyWindow : NativeWindow, IDisposable
     [DllImport("user32.dll")] static extern bool UnregisterHotKey(nint hwnd, int id);
     int id = 0x1005; uint mods, key; bool registered;
     public event Action? Pressed;
-    public const uint Alt = WinInput.MOD_ALT, Control = WinInput.MOD_CONTROL;
     /// <summary>
     /// A hidden top-level window, never shown, still receives WM_HOTKEY; Mono cannot create the
     /// message-only kind (parent HWND_MESSAGE).

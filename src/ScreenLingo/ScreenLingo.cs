@@ -22,14 +22,12 @@ sealed class SettingsForm : Form{public SettingsForm(AppSettings settings, Func<
  table.Controls.Add(mode,0,1);table.Controls.Add(Ui.Label("번역 단축키",10,false),0,2);
  var mods=settings.Modifiers;var key=settings.Key;var shortcut=new TextBox{Text=settings.Shortcut,ReadOnly=true,Dock=DockStyle.Fill,BackColor=Color.White,AccessibleName="번역 단축키. 새 키 조합을 누르세요."};
  // Only combinations holding Ctrl or Alt are taken; Shift alone is only recorded alongside them.
- // The bit layout Alt=1, Ctrl=2, Shift=4 is what HotkeyWindow.Format reads back.
- shortcut.KeyDown+=(_,e)=>{e.SuppressKeyPress=true;if((e.Control||e.Alt)&&HotkeyWindow.ValidKey(e.KeyCode)){mods=(uint)((e.Alt?1:0)|(e.Control?2:0)|(e.Shift?4:0));key=(uint)e.KeyCode;shortcut.Text=HotkeyWindow.Format(mods,key);}};
+ shortcut.KeyDown+=(_,e)=>{e.SuppressKeyPress=true;if((e.Control||e.Alt)&&HotkeyWindow.ValidKey(e.KeyCode)){mods=(e.Alt?WinInput.MOD_ALT:0)|(e.Control?WinInput.MOD_CONTROL:0)|(e.Shift?WinInput.MOD_SHIFT:0);key=(uint)e.KeyCode;shortcut.Text=HotkeyWindow.Format(mods,key);}};
  var shortcuts=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,Margin=Padding.Empty};
  shortcuts.ColumnStyles.Add(new(SizeType.Percent,100));shortcuts.ColumnStyles.Add(new(SizeType.Absolute,80));
  var reset=Ui.Button("기본값",false);reset.MinimumSize=Size.Empty;reset.AutoSize=false;reset.Dock=DockStyle.Fill;reset.Padding=Padding.Empty;reset.Margin=new Padding(6,0,0,0);
- // The default is modifiers 3 (Alt plus Ctrl in the same bit layout) with key code 192, matching
- // the Ctrl+Alt+` default named in the note below.
- reset.Click+=(_,_)=>{mods=3;key=192;shortcut.Text=HotkeyWindow.Format(mods,key);};
+ // The default is the Ctrl+Alt+` named in the note below.
+ reset.Click+=(_,_)=>{mods=WinInput.MOD_CONTROL|WinInput.MOD_ALT;key=(uint)Keys.Oemtilde;shortcut.Text=HotkeyWindow.Format(mods,key);};
  shortcuts.Controls.Add(shortcut,0,0);shortcuts.Controls.Add(reset,1,0);table.Controls.Add(shortcuts,0,3);
  table.Controls.Add(Ui.Label("기본 출발 언어",10,false),0,4);var source=Ui.Languages(Language.Sources,settings.Source);table.Controls.Add(source,0,5);
  table.Controls.Add(Ui.Label("기본 도착 언어",10,false),0,6);var target=Ui.Languages(Language.Targets,settings.Target);table.Controls.Add(target,0,7);

@@ -32,10 +32,10 @@ static class SelfTests
             using var hotkey = new HotkeyWindow();
             int presses = 0;
             hotkey.Pressed += () => presses++;
-            Expect(hotkey.Register(HotkeyWindow.Control | HotkeyWindow.Alt, (uint)Keys.Q), "register failed");
+            Expect(hotkey.Register(WinInput.MOD_CONTROL | WinInput.MOD_ALT, (uint)Keys.Q), "register failed");
             Press("ctrl+alt+q");
             Expect(presses == 1, $"{presses} presses after the first key");
-            Expect(hotkey.Register(HotkeyWindow.Control | HotkeyWindow.Alt, (uint)Keys.W), "re-register failed");
+            Expect(hotkey.Register(WinInput.MOD_CONTROL | WinInput.MOD_ALT, (uint)Keys.W), "re-register failed");
             Press("ctrl+alt+q"); Press("ctrl+alt+w");
             Expect(presses == 2, $"{presses} presses after the change");
         });
