@@ -32,7 +32,7 @@ sealed class SettingsStore(string? directory = null)
             cleanState.Modifiers = s.Modifiers is >= 1 and <= 7 && (s.Modifiers & (WinInput.MOD_CONTROL | WinInput.MOD_ALT)) > 0 ? s.Modifiers : WinInput.MOD_CONTROL | WinInput.MOD_ALT;
             // Legacy files still holding Ctrl+Alt+T move to Ctrl+Alt+`; any key outside ValidKey
             // also becomes `.
-            cleanState.Key = legacy && s.Modifiers == (WinInput.MOD_CONTROL | WinInput.MOD_ALT) && s.Key == (uint)System.Windows.Forms.Keys.T ? (uint)System.Windows.Forms.Keys.Oemtilde : HotkeyWindow.ValidKey((System.Windows.Forms.Keys)s.Key) ? s.Key : (uint)System.Windows.Forms.Keys.Oemtilde;
+            cleanState.Key = legacy && s.Modifiers == (WinInput.MOD_CONTROL | WinInput.MOD_ALT) && s.Key == (uint)Keys.T ? (uint)Keys.Oemtilde : HotkeyWindow.ValidKey((Keys)s.Key) ? s.Key : (uint)Keys.Oemtilde;
             return cleanState;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return new(); }
@@ -49,7 +49,7 @@ sealed class SettingsStore(string? directory = null)
     public static void SetStartup(bool enabled)
     {
         using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-        if (enabled) key.SetValue("MelbeVan", $"\"{System.Windows.Forms.Application.ExecutablePath}\" --background");
+        if (enabled) key.SetValue("MelbeVan", $"\"{Application.ExecutablePath}\" --background");
         else key.DeleteValue("MelbeVan", false);
         // Always removes the legacy Run entry so the old name never launches a second copy.
         key.DeleteValue("ScreenLingo", false);
