@@ -129,7 +129,7 @@ sealed class TrayApplication : ApplicationContext
         // itself, so the handler does not.
         liveTimer.Tick += async (_, _) => await PollLiveAsync();
         result.PauseChanged += SetPaused;
-        result.PinChanged += pinned => { settings = settings with { AlwaysOnTop = pinned }; SaveLanguageSettings(); };
+        result.PinChanged += pinned => { settings = settings with { AlwaysOnTop = pinned }; SaveSettings(); };
         result.ReplyRequested += (text, target) => _ = TranslateReplyAsync(text, target);
         result.ReplyInvalidated += CancelReply;
         clipboard.TextCopied += text => AcceptClipboard(text, false);
@@ -144,8 +144,8 @@ sealed class TrayApplication : ApplicationContext
         result.HiddenByUser += () => { StopLive(); ClearInput(); result.ClearReply(); result.Reset(settings.Mode, clipboardPaused); };
         // A source change forces OCR again because recognition depends on the source language. A
         // target change only needs a new translation.
-        result.SourceChanged += s => { settings = settings with { Source = s }; SaveLanguageSettings(); StartTranslation(true); };
-        result.TargetChanged += t => { settings = settings with { Target = t }; SaveLanguageSettings(); StartTranslation(false); };
+        result.SourceChanged += s => { settings = settings with { Source = s }; SaveSettings(); StartTranslation(true); };
+        result.TargetChanged += t => { settings = settings with { Target = t }; SaveSettings(); StartTranslation(false); };
         UpdateModeUi();
         // Test instances never register the hotkey, the clipboard listener or the startup window.
         if (testing) return;
@@ -205,7 +205,7 @@ sealed class TrayApplication : ApplicationContext
         // staying in a mode that cannot receive copies.
         if (!UpdateClipboardListener()) { settings = settings with { Mode = InputMode.Area };
             tray.ShowBalloonTip(3000, "MelbeVan", "클립보드 알림을 등록하지 못했습니다. 앱을 다시 실행해 주세요.", ToolTipIcon.Warning); }
-        UpdateModeUi(); result.Reset(settings.Mode, false); SaveLanguageSettings();
+        UpdateModeUi(); result.Reset(settings.Mode, false); SaveSettings();
     }
 
     internal void SetPaused(bool paused)
@@ -261,7 +261,7 @@ sealed class TrayApplication : ApplicationContext
         lastText = text.Trim(); StartTranslation(false);
     }
 
-    private void SaveLanguageSettings()
+    private void SaveSettings()
     {
         try { store.Save(settings); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -296,7 +296,7 @@ sealed class TrayApplication : ApplicationContext
                 catch { /* 롤백 실패도 원래 저장 실패 메시지로 처리 */ }
                 return "설정을 저장하지 못했습니다. 폴더 권한을 확인해 주세요.";
             }
-            bool grammarChanged = next.Source != settings.Source || next.Target != settings.Target;
+            bool languagesChanged = next.Source != settings.Source || next.Target != settings.Target;
             bool modeChanged = next.Mode != settings.Mode;
             if (modeChanged) { StopLive(); liveBounds = Rectangle.Empty; ClearInput(); }
             settings = next;
@@ -305,7 +305,7 @@ sealed class TrayApplication : ApplicationContext
             if (modeChanged) result.Reset(settings.Mode, clipboardPaused);
             // OCR runs again only when the recognition language has changed. A target-only change
             // reuses the cached OCR text.
-            if (grammarChanged && (lastImage != null || lastText != null)) StartTranslation(ocrSource != next.Source);
+            if (languagesChanged && (lastImage != null || lastText != null)) StartTranslation(ocrSource != next.Source);
             // Null tells the form the settings were accepted.
             return null;
         });
