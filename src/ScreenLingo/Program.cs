@@ -556,7 +556,7 @@ sealed class TrayApplication : ApplicationContext
         hotkey.Dispose();
         tray.Visible = false;
         tray.Dispose();
-        // The result window is presumably closed only once this flag is set. It is disposed last
+        // The result window closes instead of hiding only once this flag is set. It is disposed last
         // among the UI because earlier steps still call into it.
         result.ExitAllowed = true;
         result.Close();

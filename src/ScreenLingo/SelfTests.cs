@@ -6,8 +6,8 @@ using System.Reflection;
 namespace ScreenLingo;
 
 /// <summary>
-/// The program's own checks (--self-test): one per job through the real TrayApplication and the
-/// classes the program joins, then the rules those jobs rest on. They need a display (xvfb-run)
+/// The program's own checks (--self-test): one per feature through the real TrayApplication and the
+/// classes the program joins, then the rules those features rest on. They need a display (xvfb-run)
 /// and read private state by reflection, so the program itself keeps no test hooks.
 /// </summary>
 static class SelfTests
